@@ -256,6 +256,7 @@ namespace ObnoTec
                     MemoryStream stream = new MemoryStream();
                     CloudBlockBlob blobRecuperado = new CloudBlockBlob(xEnderecoBlob, clienteBlob);
                     await blobRecuperado.DownloadToStreamAsync(stream);
+                    stream.Position = 0;
 
                     RetTexto = "O blob foi baixado com sucesso.";
                     RetNumero = 0;

@@ -122,6 +122,28 @@ namespace ObnoTec.Tests
             Assert.StartsWith("Erro ao pesquisar os blobs no diretório informado.", blobAzure.RetTexto);
         }
 
+        //Baixar blob
+        [Fact]
+        public async Task BaixarBlob()
+        {
+            var endereco = await EnviarTexto("docs/a/nota.txt", "ola mundo");
+
+            var stream = await blobAzure.BaixarBlobAsync(new Uri(endereco));
+
+            Assert.Equal(0, blobAzure.RetNumero);
+            Assert.Equal("ola mundo", new StreamReader(stream).ReadToEnd());
+        }
+
+        [Fact]
+        public async Task BaixarBlobInexistenteDevolveNull()
+        {
+            await EnviarTexto("a.txt", "a");
+
+            Assert.Null(await blobAzure.BaixarBlobAsync(new Uri("http://127.0.0.1:10000/devstoreaccount1/" + nomeContainer + "/nao-existe.txt")));
+            Assert.Equal(1, blobAzure.RetNumero);
+            Assert.StartsWith("Erro ao baixar o blob.", blobAzure.RetTexto);
+        }
+
         //Deletar blob
         [Fact]
         public async Task DeletarBlob()
