@@ -96,7 +96,7 @@ namespace ObnoTec
 
                     await blobContainer.CreateIfNotExistsAsync();
 
-                    var bc = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob };
+                    var bc = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off };
                     await blobContainer.SetPermissionsAsync(bc);
 
 
@@ -143,7 +143,7 @@ namespace ObnoTec
 
                     await blobContainer.CreateIfNotExistsAsync();
 
-                    var bc = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Blob };
+                    var bc = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off };
                     await blobContainer.SetPermissionsAsync(bc);
 
 
@@ -187,6 +187,7 @@ namespace ObnoTec
                 {
                     BlobContinuationToken token = null;
                     var clienteBlob = contaArmazenamento.CreateCloudBlobClient();
+                    ValidarNomeContainer(ref xNomeContainer);
                     var blobContainer = clienteBlob.GetContainerReference(xNomeContainer);
 
                     do
@@ -291,6 +292,7 @@ namespace ObnoTec
                 if (servicoEstaConectado)
                 {
                     var clienteBlob = contaArmazenamento.CreateCloudBlobClient();
+                    ValidarNomeContainer(ref xNomeContainer);
                     var blobContainer = clienteBlob.GetContainerReference(xNomeContainer);
                     var diretorioBlob = blobContainer.GetDirectoryReference(xCaminhoDiretorio);
 

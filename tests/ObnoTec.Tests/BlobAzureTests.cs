@@ -1,3 +1,4 @@
+using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Blob;
 using System;
 using System.Collections.Generic;
@@ -67,8 +68,9 @@ namespace ObnoTec.Tests
             Assert.Equal("O arquivo foi enviado com sucesso.", blobAzure.RetTexto);
             Assert.Equal("http://127.0.0.1:10000/devstoreaccount1/servico" + container.Substring(7) + "/docs/nota.txt", endereco);
 
-            //O container tem acesso público aos blobs: lido sem credenciais.
-            var blob = new CloudBlockBlob(new Uri(endereco));
+            //O container é privado: sem credenciais o blob não é lido.
+            await Assert.ThrowsAsync<StorageException>(() => new CloudBlockBlob(new Uri(endereco)).FetchAttributesAsync());
+            var blob = new CloudBlockBlob(new Uri(endereco), CloudStorageAccount.DevelopmentStorageAccount.Credentials);
             await blob.FetchAttributesAsync();
             Assert.Equal("text/plain", blob.Properties.ContentType);
         }
@@ -79,7 +81,7 @@ namespace ObnoTec.Tests
             var endereco = await blobAzure.EnviarArquivoParaArmazenamentoAsync(new MemoryStream(new byte[] { 1, 2 }), "dados", "application/x-teste", nomeContainer);
 
             Assert.Equal(0, blobAzure.RetNumero);
-            var blob = new CloudBlockBlob(new Uri(endereco));
+            var blob = new CloudBlockBlob(new Uri(endereco), CloudStorageAccount.DevelopmentStorageAccount.Credentials);
             await blob.FetchAttributesAsync();
             Assert.Equal("application/x-teste", blob.Properties.ContentType);
             Assert.Equal(2, blob.Properties.Length);
