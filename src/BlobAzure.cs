@@ -96,8 +96,8 @@ namespace ObnoTec
 
                     await blobContainer.CreateIfNotExistsAsync();
 
-                    var bc = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off };
-                    await blobContainer.SetPermissionsAsync(bc);
+                    var permissoes = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off };
+                    await blobContainer.SetPermissionsAsync(permissoes);
 
 
                     var blocoBlob = blobContainer.GetBlockBlobReference(xNomeArquivo);
@@ -143,8 +143,8 @@ namespace ObnoTec
 
                     await blobContainer.CreateIfNotExistsAsync();
 
-                    var bc = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off };
-                    await blobContainer.SetPermissionsAsync(bc);
+                    var permissoes = new BlobContainerPermissions { PublicAccess = BlobContainerPublicAccessType.Off };
+                    await blobContainer.SetPermissionsAsync(permissoes);
 
 
                     var blocoBlob = blobContainer.GetBlockBlobReference(xNomeArquivo);
@@ -192,10 +192,10 @@ namespace ObnoTec
 
                     do
                     {
-                        var bsg = await blobContainer.ListBlobsSegmentedAsync(xCaminhoDiretorio, true, BlobListingDetails.None, null, token, null, null);
-                        token = bsg.ContinuationToken;
+                        var segmento = await blobContainer.ListBlobsSegmentedAsync(xCaminhoDiretorio, true, BlobListingDetails.None, null, token, null, null);
+                        token = segmento.ContinuationToken;
 
-                        foreach (IListBlobItem item in bsg.Results)
+                        foreach (IListBlobItem item in segmento.Results)
                         {
                             CloudBlob blob = item as CloudBlob;
 
