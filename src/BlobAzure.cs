@@ -109,7 +109,7 @@ namespace ObnoTec
                     RetTexto = "O arquivo foi enviado com sucesso.";
                     RetNumero = 0;
 
-                    return await Task.FromResult(blocoBlob.Uri.ToString());
+                    return blocoBlob.Uri.ToString();
                 }
                 catch (StorageException exception)
                 {
@@ -128,7 +128,7 @@ namespace ObnoTec
                 RetNumero = 1;
             }
 
-            return await Task.FromResult(string.Empty);
+            return string.Empty;
         }
 
         public async Task<string> EnviarArquivoParaArmazenamentoAsync(Stream xConteudoArquivo, string xNomeArquivo, string xContentTypeArquivo, string xNomeContainer)
@@ -155,7 +155,7 @@ namespace ObnoTec
                     RetTexto = "O arquivo foi enviado com sucesso.";
                     RetNumero = 0;
 
-                    return await Task.FromResult(blocoBlob.Uri.ToString());
+                    return blocoBlob.Uri.ToString();
                 }
                 catch (StorageException exception)
                 {
@@ -174,7 +174,7 @@ namespace ObnoTec
                 RetNumero = 1;
             }
 
-            return await Task.FromResult(string.Empty);
+            return string.Empty;
         }
 
         public async Task<List<ObnoTec>> PesquisarBlobsContainerAsync(string xNomeContainer, string xCaminhoDiretorio)
